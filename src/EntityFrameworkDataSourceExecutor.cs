@@ -6,7 +6,6 @@
  */
 namespace Talrenia.AspNetCore.DataSource.EntityFrameworkCore;
 
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 
