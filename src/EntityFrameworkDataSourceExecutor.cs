@@ -6,6 +6,7 @@
  */
 namespace Talrenia.AspNetCore.DataSource.EntityFrameworkCore;
 
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 
@@ -30,7 +31,7 @@ public sealed class EntityFrameworkDataSourceExecutor : IDataSourceQueryExecutor
         return query.Provider is not IAsyncQueryProvider ? DataSourceQueryExecutor.Default.ToListAsync(query, cancellationToken) : query.ToListAsync(cancellationToken);
     }
 
-    public Task<TResult> ScalarAsync<TSource, TResult>(IQueryable<TSource> query, System.Linq.Expressions.Expression<Func<IQueryable<TSource>, TResult>> aggregate, CancellationToken cancellationToken)
+    public Task<TResult> ScalarAsync<TSource, TResult>(IQueryable<TSource> query, Expression<Func<IQueryable<TSource>, TResult>> aggregate, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(query);
         ArgumentNullException.ThrowIfNull(aggregate);

@@ -6,6 +6,7 @@
  */
 namespace Talrenia.AspNetCore.DataSource.EntityFrameworkCore;
 
+using System.Linq.Expressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -33,7 +34,7 @@ public static class EntityFrameworkDataSourceExtensions
         this DbSet<T> set,
         DataSourceRequest request,
         DataSourceFieldMap<T> map,
-        System.Linq.Expressions.Expression<Func<T, TRow>> projection,
+        Expression<Func<T, TRow>> projection,
         DataSourceOptions? options = null,
         CancellationToken cancellationToken = default)
         where T : class => Query(set).ToDataSourceResultAsync(request, map, projection, options, Executor(options), cancellationToken);
@@ -46,7 +47,7 @@ public static class EntityFrameworkDataSourceExtensions
         this DbSet<T> set,
         DataSourceRequest request,
         DataSourceFieldMap<T> map,
-        System.Linq.Expressions.Expression<Func<T, TRow>> projection,
+        Expression<Func<T, TRow>> projection,
         DataSourceOptions? options = null,
         CancellationToken cancellationToken = default)
         where T : class => Query(set).ToDataSourceHttpResultAsync(request, map, projection, options, Executor(options), cancellationToken);
